@@ -1,0 +1,8 @@
+public enum LootEffect
+{
+    None,
+    Glow,
+    Wobble,
+    Shake,
+    CenterGlow,
+}

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using SagaPanelUI;
 using UnityEngine;
 
 public sealed class DALTELIXEncounterLedger

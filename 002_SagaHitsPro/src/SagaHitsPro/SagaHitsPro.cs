@@ -1046,6 +1046,7 @@ public sealed class SagaHitsPro : BaseUnityPlugin
             ),
             prefix: new HarmonyMethod(typeof(SagaHitsPro), nameof(NativeText))
         );
+        harmony.Patch(AccessTools.Method(typeof(Player), "UpdateFood"), prefix: new HarmonyMethod(typeof(SagaHitsPro), nameof(BeforeFood)), postfix: new HarmonyMethod(typeof(SagaHitsPro), nameof(AfterFood)));
         Logger.LogInfo(
             "SagaHitsPro enabled: actual local-player HP loss, red outlined hitsplats."
         );
@@ -1401,7 +1402,7 @@ public sealed class SagaHitsPro : BaseUnityPlugin
             style.richText = false;
             style.wordWrap = false;
         }
-        if (clockStyle == null && Chainloader.PluginInfos.TryGetValue("Sample.TimeDisplay", out PluginInfo clock))
+        if (clockStyle == null && Chainloader.PluginInfos.TryGetValue("Azumatt.AzuClock", out PluginInfo clock))
             clockStyle = AccessTools.Field(clock.Instance.GetType(), "Style");
         GUIStyle clockSharedStyle = clockStyle == null
             ? null
@@ -1505,10 +1506,10 @@ public sealed class SagaHitsPro : BaseUnityPlugin
                     );
                 else if (s.Kind == 2)
                 {
-                    if (!WelbeRio.HealthBarVisible)
+                    if (!WelbeRio.WelbeRio.HealthBarVisible)
                         continue;
                     Vector2 anchored =
-                        WelbeRio
+                        WelbeRio.WelbeRio
                             .HealingPopupScreenPosition;
                     screen = new Vector3(
                         anchored.x,

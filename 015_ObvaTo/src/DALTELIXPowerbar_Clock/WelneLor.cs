@@ -369,7 +369,7 @@ void UpdateBuffTimer(RectTransform item, float seconds, bool timerVisible) {
  SetWarning(item, DALTELIXFoodReadiness.Expiry(seconds));
 }
 
-void SetWarning(RectTransform item, bool warn) { SetWarning(item, warn ? DALTELIXBuffBorder.Impending : DALTELIXBuffBorder.None); }
+void SetWarning(RectTransform item, bool warn) { SetWarning(item, warn ? DALTELIXBuffBorder.ExpiringRed : DALTELIXBuffBorder.None); }
 
 void SetWarning(RectTransform item, DALTELIXBuffBorder mode) {
  bool on = mode != DALTELIXBuffBorder.None;

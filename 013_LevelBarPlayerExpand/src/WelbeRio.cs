@@ -481,7 +481,7 @@ namespace WelbeRio
                 height = appearance.Size(new Vector2(builtWidth, height), 240f, height).y / appearance.Scale;
                 root.sizeDelta = new Vector2(BarX + builtWidth, height);
                 float panelX = BarX - 54f, panelWidth = builtWidth + 316f, titleHeight = appearance.HeaderHeight;
-                SetPanelImage(panelBackground, panelX, -titleHeight, panelWidth, height + titleHeight, appearance.Background());
+                SetPanelImage(panelBackground, panelX, -titleHeight, panelWidth, height + titleHeight, appearance.Background(1f));
                 SetPanelImage(panelTop, panelX, -titleHeight, panelWidth, 1f, appearance.Border);
                 SetPanelImage(panelBottom, panelX, height - 1f, panelWidth, 1f, appearance.Border);
                 SetPanelImage(panelLeft, panelX, -titleHeight, 1f, height + titleHeight, appearance.Border);

@@ -194,8 +194,8 @@ void OnGUI() {
   foreach (var effect in panelEffects) {
    if (effect == null || !effect.gameObject.activeInHierarchy) continue;
    if (!boostTargets.Contains(effect) && sizedEffects.Add(effect)) foreach (var text in effect.GetComponentsInChildren<TMP_Text>(true)) buffWindow.MatchText(text);
-   var bounds = RectTransformUtility.CalculateRelativeRectTransformBounds(effect);
-   var first = RectTransformUtility.WorldToScreenPoint(camera, effect.TransformPoint(bounds.min)); var second = RectTransformUtility.WorldToScreenPoint(camera, effect.TransformPoint(bounds.max));
+   var effectBounds = RectTransformUtility.CalculateRelativeRectTransformBounds(effect);
+   var first = RectTransformUtility.WorldToScreenPoint(camera, effect.TransformPoint(effectBounds.min)); var second = RectTransformUtility.WorldToScreenPoint(camera, effect.TransformPoint(effectBounds.max));
    var rect = Rect.MinMaxRect(Mathf.Min(first.x, second.x), Mathf.Min(first.y, second.y), Mathf.Max(first.x, second.x), Mathf.Max(first.y, second.y));
    if (rect.width <= 0 || rect.height <= 0) continue;
    int match = -1;

@@ -1,4 +1,4 @@
-// Stand-in only (not a Valheim name): builds the plain main-menu scene and the chat window, as the game's prefabs hold them.
+// Stand-in only (not a Valheim name): builds the plain main-menu scene and the chat window as the game's prefabs hold them; host helpers for group, typing and arriving chat lines.
 using System;
 using System.Collections.Generic;
 using TMPro;

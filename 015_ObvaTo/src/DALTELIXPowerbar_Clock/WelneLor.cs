@@ -520,7 +520,7 @@ var iconImage = fd.Find("Icon").GetComponent<Image>();
 iconImage.sprite = food.m_item.GetIcon();
 iconImage.color = Color.white;
 UpdateFoodHealWipe(iconImage, food);
-var name = fd.GetComponentInChildren<TMP_Text>();
+var name = fd.GetComponentInChildren<TMP_Text>(true);
 name.text = Localization.instance.Localize(food.m_item.m_shared.m_name);
 var timer = fd.Find("TimeText").GetComponent<TMP_Text>();
 timer.gameObject.SetActive(true);

@@ -24,6 +24,7 @@ public static partial class Commands
     public static void inventory(string[] a) { if (Open(a[0])) InventoryGui.instance.Show(null); else InventoryGui.instance.Hide(); Engine.RunFrames(1); }
     public static void map(string[] a) { Minimap.instance.SetMapMode(Open(a[0]) ? Minimap.MapMode.Large : Minimap.MapMode.Small); Engine.RunFrames(1); }
     public static void pause(string[] a) { if (Open(a[0])) Menu.instance.Show(); else Menu.instance.Hide(); Engine.RunFrames(1); }
+    public static void store(string[] a) { if (Open(a[0])) StoreGui.instance.Show(); else StoreGui.instance.Hide(); Engine.RunFrames(1); }
     public static void f1(string[] a)
     {
         var manager = (ConfigurationManager.ConfigurationManager)Chainloader.PluginInfos["com.bepis.bepinex.configurationmanager"].Instance;

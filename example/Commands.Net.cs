@@ -23,6 +23,7 @@ public static partial class Commands
     public static void favorite(string[] a) { StandInNetwork.AddFavorite(a[0]); Engine.RunFrames(1); }
     public static void chat(string[] a) { Engine.PressKey(KeyCode.Return); Engine.RunFrames(1); }
     public static void type(string[] a) { StandInNetwork.TypeText(NetRest(a, 0)); Engine.RunFrames(1); }
+    public static void erase(string[] a) { StandInNetwork.EraseText(a.Length > 0 ? int.Parse(a[0], CultureInfo.InvariantCulture) : -1); Engine.RunFrames(1); }
     public static void message(string[] a) { StandInNetwork.ChatMessageArrives(a[0], NetRest(a, 1)); Engine.RunFrames(1); }
 
     // Typed arguments: i:1 l:5 f:2.5 b:true s:text; "p:" starts a ZPackage that takes the typed values after it.

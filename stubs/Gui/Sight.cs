@@ -154,7 +154,7 @@ namespace UnityEngine
             s = new Shown { Graphic = g, Rect = r, Color = c, Raycast = g.raycastTarget && blocks };
             if (raycast) return s.Raycast && !clipped && r.width > 0f && r.height > 0f;
             if (alpha <= 0.001f || c.a <= 0.001f) return false;
-            if (clipped) return false;
+            if (clipped || r.xMin >= Screen.width || r.yMin >= Screen.height || r.xMax <= 0f || r.yMax <= 0f) return false;
             if (g is TMP_Text text) return GUIStyle.Plain(text.text, text.richText).Trim().Length > 0;
             if (r.width <= 0f || r.height <= 0f) return false;
             if (g is Image im && im.type == Image.Type.Filled && im.fillAmount <= 0f) return false;

@@ -34,7 +34,8 @@ namespace UnityEngine
             s_unscaledDelta = dt; s_delta = dt * timeScale;
             s_unscaled += dt; s_time += s_delta;
         }
-        internal static void Reset() { s_frame = 0; s_time = s_unscaled = 0f; s_delta = s_unscaledDelta = 0f; timeScale = 1f; fixedDeltaTime = 0.02f; }
+        // A new world in the same process: the clock and frame count go on, as in Unity.
+        internal static void Reset() { s_delta = s_unscaledDelta = 0f; timeScale = 1f; fixedDeltaTime = 0.02f; }
     }
 
     public static class Screen

@@ -44,17 +44,22 @@ public class Hud : MonoBehaviour
     public int m_effectsPerRow = 8;
     private List<RectTransform> m_statusEffects = new List<RectTransform>();
     private float m_staminaFlashTimer;
+    private bool m_userHidden;
+    public static bool IsUserHidden() { return instance != null && instance.m_userHidden; }
+    public void SetVisible(bool visible) { if (visible != IsVisible()) m_rootObject.transform.localPosition = visible ? Vector3.zero : new Vector3(10000f, 0f, 0f); }
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    public bool IsVisible() { return m_rootObject != null && m_rootObject.activeInHierarchy; }
+    public bool IsVisible() { return m_rootObject != null && m_rootObject.activeInHierarchy && m_rootObject.transform.localPosition.x < 1000f; }
 
     private void Update()
     {
         Player player = Player.m_localPlayer;
         if (m_rootObject != null) m_rootObject.SetActive(player != null);
         if (player == null) return;
+        if (Input.GetKeyDown(KeyCode.F3)) m_userHidden = !m_userHidden;
+        SetVisible(!m_userHidden);
         UpdateBars(player);
         UpdateFood(player);
         UpdateGuardianPower(player);
@@ -163,6 +168,7 @@ public class HotkeyBar : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (player == null || m_elementPrefab == null) return;
+        if (player.IsDead()) { foreach (ElementData d in m_elements) Destroy(d.m_go); m_elements.Clear(); return; }
         Inventory inventory = player.GetInventory();
         while (m_elements.Count < inventory.GetWidth())
         {
@@ -295,6 +301,11 @@ public class Minimap : MonoBehaviour
 
     public static bool IsOpen() { return instance != null && instance.m_largeRoot != null && instance.m_largeRoot.activeSelf; }
     public MapMode GetMapMode() { return m_mode; }
+    private void Update()
+    {
+        if (Hud.IsUserHidden() && m_mode == MapMode.Small) SetMapMode(MapMode.None);
+        else if (!Hud.IsUserHidden() && m_mode == MapMode.None) SetMapMode(MapMode.Small);
+    }
 
     public void SetMapMode(MapMode mode)
     {

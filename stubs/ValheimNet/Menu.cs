@@ -1,4 +1,4 @@
-// Stand-in for Valheim's main menu (plain stand-in): FejdStartup with its menu list and buttons, ServerListGui.
+// Stand-in for Valheim's main menu (plain stand-in): FejdStartup with its menu list and buttons (Up/Down/Return navigate m_menuButtons), ServerListGui.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -10,12 +10,21 @@ public class FejdStartup : MonoBehaviour
     public GameObject m_mainMenu;
     public GameObject m_menuList;
     Button[] m_menuButtons;
+    int m_selected;
 
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Start() { m_menuButtons = m_menuList.GetComponentsInChildren<Button>(); }
+
+    void Update()
+    {
+        if (m_menuButtons == null || m_menuButtons.Length == 0) return;
+        int step = Input.GetKeyDown(KeyCode.DownArrow) ? 1 : Input.GetKeyDown(KeyCode.UpArrow) ? -1 : 0;
+        m_selected = ((m_selected + step) % m_menuButtons.Length + m_menuButtons.Length) % m_menuButtons.Length;
+        if (Input.GetKeyDown(KeyCode.Return)) m_menuButtons[m_selected].onClick.Invoke();
+    }
 
     public void OnStartGame() { Console.WriteLine("start game: character selection"); }
 

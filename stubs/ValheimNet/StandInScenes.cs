@@ -97,6 +97,16 @@ public static partial class StandInNetwork
         input.caretPosition = at + text.Length;
     }
 
+    // Backspace pressed COUNT times (all before the caret when negative).
+    public static void EraseText(int count)
+    {
+        TypeText("");
+        TMP_InputField input = Chat.instance.m_input;
+        int at = Mathf.Clamp(input.caretPosition, 0, input.text.Length), n = count < 0 ? at : Mathf.Min(count, at);
+        input.text = input.text.Remove(at - n, n);
+        input.caretPosition = at - n;
+    }
+
     // A chat line from player NAME arrives (from that peer if one has the name) by the game's routed "ChatMessage".
     public static void ChatMessageArrives(string name, string text)
     {

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's network data (plain stand-in, no sockets): ZPackage, ZDOID, ZDO, ZDOMan, ZDOVars, ZNetPeer.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 public class ZPackage
@@ -8,14 +9,15 @@ public class ZPackage
     readonly MemoryStream m_stream = new MemoryStream();
     readonly BinaryWriter m_writer;
     readonly BinaryReader m_reader;
+    internal readonly List<string> m_shown = new List<string>();
     public ZPackage() { m_writer = new BinaryWriter(m_stream); m_reader = new BinaryReader(m_stream); }
     public ZPackage(byte[] data) : this() { m_writer.Write(data); m_stream.Position = 0; }
-    public void Write(int data) { m_writer.Write(data); }
-    public void Write(long data) { m_writer.Write(data); }
-    public void Write(float data) { m_writer.Write(data); }
-    public void Write(bool data) { m_writer.Write(data); }
-    public void Write(string data) { m_writer.Write(data ?? ""); }
-    public void Write(ZPackage pkg) { byte[] data = pkg.GetArray(); m_writer.Write(data.Length); m_writer.Write(data); }
+    public void Write(int data) { m_writer.Write(data); m_shown.Add("i:" + data); }
+    public void Write(long data) { m_writer.Write(data); m_shown.Add("l:" + data); }
+    public void Write(float data) { m_writer.Write(data); m_shown.Add("f:" + data.ToString(CultureInfo.InvariantCulture)); }
+    public void Write(bool data) { m_writer.Write(data); m_shown.Add(data ? "b:true" : "b:false"); }
+    public void Write(string data) { m_writer.Write(data ?? ""); m_shown.Add((data ?? "").Contains(' ') ? "\"s:" + data + "\"" : "s:" + data); }
+    public void Write(ZPackage pkg) { byte[] data = pkg.GetArray(); m_writer.Write(data.Length); m_writer.Write(data); m_shown.Add("(" + pkg + ")"); }
     public int ReadInt() { return m_reader.ReadInt32(); }
     public long ReadLong() { return m_reader.ReadInt64(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
@@ -24,7 +26,7 @@ public class ZPackage
     public ZPackage ReadPackage() { int n = m_reader.ReadInt32(); if (n < 0 || n > m_stream.Length - m_stream.Position) throw new EndOfStreamException(); return new ZPackage(m_reader.ReadBytes(n)); }
     public int Size() { return (int)m_stream.Length; }
     public byte[] GetArray() { return m_stream.ToArray(); }
-    public override string ToString() { return "ZPackage(" + Size() + " bytes)"; }
+    public override string ToString() { return m_shown.Count == 0 ? "ZPackage(" + Size() + " bytes)" : "p: " + string.Join(" ", m_shown); }
 }
 
 public struct ZDOID : IEquatable<ZDOID>

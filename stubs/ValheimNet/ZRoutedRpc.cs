@@ -52,7 +52,7 @@ public class ZRoutedRpc
     static object[] Copy(object[] args)
     {
         object[] copy = (object[])args.Clone();
-        for (int i = 0; i < copy.Length; i++) { ZPackage p = copy[i] as ZPackage; if (p != null) copy[i] = new ZPackage(p.GetArray()); }
+        for (int i = 0; i < copy.Length; i++) { ZPackage p = copy[i] as ZPackage; if (p != null) { ZPackage c = new ZPackage(p.GetArray()); c.m_shown.AddRange(p.m_shown); copy[i] = c; } }
         return copy;
     }
 }

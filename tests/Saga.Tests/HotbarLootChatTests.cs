@@ -108,7 +108,7 @@ public class HotbarLootChatTests
         Assert.Contains("\"Item feed - drag to move\" @(1562,963", Host.Seen());
         Engine.Drag(1700, 980, 1000, 500); Engine.RunFrames(2);
         Assert.Contains("\"Item feed - drag to move\" @(862,483", Host.Seen());
-        Assert.Equal(true, Host.Setting(Feed, "Position", "Manual Placement").BoxedValue);
+        Assert.True((bool)Host.Setting(Feed, "Position", "Manual Placement").BoxedValue);
         InventoryGui.instance.Hide();
         Pickup("Wood", 1);
         Assert.Contains("label   \"Wood\" @(906,480", Host.Seen());

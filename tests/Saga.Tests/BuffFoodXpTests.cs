@@ -20,15 +20,6 @@ public class BuffFoodXpTests
     static string Border(string sprite) { string at = Line("[Icon] sprite \"" + sprite + "\""); at = at.Substring(at.IndexOf("@(")); at = at.Substring(0, at.IndexOf(')') + 1); return Lines().FirstOrDefault(l => l.Contains("[DALTELIX Expiry Warning]") && l.Contains(at)) ?? ""; }
     static void Effect(string name, float ttl) { StatusEffect se = ObjectDB.instance.GetStatusEffect(name); se.m_ttl = ttl; Me.GetSEMan().AddStatusEffect(se, true); Engine.RunFrames(1); }
     static void Set(string guid, string section, string key, object value) { Host.Setting(guid, section, key).BoxedValue = value; Engine.RunFrames(1); }
-    static ItemDrop.ItemData Food(string name, float hp, float stamina, float eitr, float burn, float regen)
-    {
-        ItemDrop.ItemData food = ObjectDB.instance.CreateItem(name, 1);
-        ItemDrop.ItemData.SharedData s = food.m_shared;
-        s.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
-        s.m_food = hp; s.m_foodStamina = stamina; s.m_foodEitr = eitr; s.m_foodBurnTime = burn; s.m_foodRegen = regen;
-        return food;
-    }
-    static void Eat(string name, float hp, float stamina, float eitr, float burn, float regen) { Assert.True(Me.EatFood(Food(name, hp, stamina, eitr, burn, regen))); Engine.RunFrames(1); }
     static float Place(string sprite) { float[] b = Icon(sprite); return b[1] * 10000f - b[0]; }
     static void Raise(Skills.SkillType skill, float factor) { Me.RaiseSkill(skill, factor); Engine.RunFrames(1); }
 
@@ -68,7 +59,7 @@ public class BuffFoodXpTests
     public void U3_FoodsShowNameTimerYellowBordersAndHunger()
     {
         Host.Start(); Host.World();
-        Eat("Bread", 20, 20, 0, 200, 2);
+        Host.Eat("Bread", 20, 20, 0, 200, 2);
         Assert.Contains("[Name] \"Bread\"", Host.Seen());
         Assert.Contains("[TimeText] \"4m\"", Host.Seen());
         StandInGame.HurtPlayer(10f, false, null); Engine.RunFrames(1);
@@ -86,7 +77,7 @@ public class BuffFoodXpTests
     {
         Host.Start(); Host.World();
         Assert.Equal("", Line("[Boost name]"));
-        Eat("Soup", 10, 10, 40, 1500, 2);
+        Host.Eat("Soup", 10, 10, 40, 1500, 2);
         Engine.RunSeconds(2f);
         Assert.Contains("\"Max Eitr\"", Line("[Boost name]"));
         Assert.Contains("[TimeText] \"+40\"", Host.Seen());
@@ -100,7 +91,7 @@ public class BuffFoodXpTests
     public void F1_FoodSlotsAndPowerWithKeyAndCooldownHideWhileBuilding()
     {
         Host.Start(); Host.World();
-        Eat("Bread", 20, 20, 0, 1200, 2);
+        Host.Eat("Bread", 20, 20, 0, 1200, 2);
         ObjectDB.instance.GetStatusEffect("GP_Moder").m_cooldown = 20f;
         Me.SetGuardianPower("GP_Moder"); Engine.RunFrames(1);
         Assert.Equal(2, Lines().Count(l => l.StartsWith("image   [Icon] @(") && l.EndsWith("#33333380")));
@@ -158,12 +149,12 @@ public class BuffFoodXpTests
     public void NativeFoodDoneMessageIsReplacedButOtherMessagesStay()
     {
         Host.Start(); Host.World();
-        Eat("Berries", 5, 5, 0, 2, 0);
+        Host.Eat("Berries", 5, 5, 0, 2, 0);
         Engine.RunSeconds(2.5f);
         Assert.Empty(Me.GetFoods());
         Assert.Contains("\"You feel a lil' hungry.\"", Line("[CenterMessage]"));
-        Eat("Meat", 5, 5, 0, 1200, 0);
-        Assert.False(Me.EatFood(Food("Meat", 5, 5, 0, 1200, 0))); Engine.RunFrames(1);
+        Host.Eat("Meat", 5, 5, 0, 1200, 0);
+        Assert.False(Me.EatFood(Host.Food("Meat", 5, 5, 0, 1200, 0))); Engine.RunFrames(1);
         Assert.Contains("\"You can't eat more Meat\"", Line("[CenterMessage]"));
     }
 

@@ -28,6 +28,7 @@ public static class Host
     public static void Start(string game = null, IEnumerable<Assembly> assemblies = null)
     {
         Engine.Reset();
+        Engine.RunSeconds(2f); // the parts' static look-ups of other plug-ins retry every 2 s: let that pass, as between two sessions
         LogCounter.Reset();
         Game = game ?? Directory.CreateTempSubdirectory("saga-game").FullName;
         if (game == null) Data = Directory.CreateTempSubdirectory("saga-data").FullName;
@@ -45,4 +46,19 @@ public static class Host
     }
 
     public static string Seen() { return string.Join("\n", Engine.Seen()); }
+
+    public static ItemDrop.ItemData Food(string name, float hp, float stamina, float eitr, float burn, float regen)
+    {
+        ItemDrop.ItemData food = ObjectDB.instance.CreateItem(name, 1);
+        ItemDrop.ItemData.SharedData s = food.m_shared;
+        s.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+        s.m_food = hp; s.m_foodStamina = stamina; s.m_foodEitr = eitr; s.m_foodBurnTime = burn; s.m_foodRegen = regen;
+        return food;
+    }
+
+    public static void Eat(string name, float hp, float stamina, float eitr, float burn, float regen)
+    {
+        Assert.True(Player.m_localPlayer.EatFood(Food(name, hp, stamina, eitr, burn, regen)));
+        Engine.RunFrames(1);
+    }
 }

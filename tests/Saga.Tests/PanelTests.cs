@@ -157,7 +157,6 @@ public class PanelTests
         Engine.RunFrames(2);
         Assert.DoesNotContain("[small]", Host.Seen());
         Assert.NotEqual(Vector3.zero, Hud.instance.m_rootObject.transform.localPosition);
-        HarmonyLib.AccessTools.Field(typeof(SagaPanelUI).Assembly.GetType("SagaConfigPreview"), "retry").SetValue(null, 0f);
         Engine.PressKey(KeyCode.F1);
         Engine.RunFrames(2);
         Assert.Contains("[small]", Host.Seen());
@@ -206,8 +205,8 @@ public class PanelTests
     public void VisibilityTriggerFollowsCombatAndItsHideDelay()
     {
         Host.Start();
-        SagaPanelUI.LastCombatAt = float.NegativeInfinity;
         Host.World();
+        Engine.RunSeconds(6f);
         Set(Map, "Visibility", "Trigger", "InCombat");
         Assert.DoesNotContain("texture \"Map\"", Host.Seen());
         Combat(true);

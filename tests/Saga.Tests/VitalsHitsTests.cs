@@ -12,16 +12,6 @@ public class VitalsHitsTests
     static void F1() { Engine.PressKey(KeyCode.F1); Engine.RunFrames(1); }
     static void Set(string guid, string section, string key, object value) { Host.Setting(guid, section, key).BoxedValue = value; }
 
-    static void Eat(string name, float hp, float stamina, float eitr, float burn, float regen)
-    {
-        ItemDrop.ItemData food = ObjectDB.instance.CreateItem(name, 1);
-        ItemDrop.ItemData.SharedData s = food.m_shared;
-        s.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
-        s.m_food = hp; s.m_foodStamina = stamina; s.m_foodEitr = eitr; s.m_foodBurnTime = burn; s.m_foodRegen = regen;
-        Assert.True(Me.EatFood(food));
-        Engine.RunFrames(1);
-    }
-
     static void Equip(string name) { Me.GetInventory().AddItem(ObjectDB.instance.CreateItem(name, 1)); Assert.True(Me.EquipItem(Me.GetInventory().GetItem(name))); Engine.RunFrames(1); }
     static void Hurt(float n, bool poison = false, Character by = null) { StandInGame.HurtPlayer(n, poison, by); Engine.RunFrames(1); }
     static Character Enemy(string name = "Greydwarf") { StandInGame.SpawnCreature(name, new Vector3(1f, 0f, 3f)); Engine.RunFrames(1); return StandInGame.FindCharacter(name); }
@@ -32,7 +22,7 @@ public class VitalsHitsTests
         Host.Start(); Host.World();
         Hurt(10);
         Assert.Contains("\"15 / 25\"", Line("[Health amount]"));
-        Eat("Mushroom", 20, 10, 20, 1200, 0);
+        Host.Eat("Mushroom", 20, 10, 20, 1200, 0);
         Equip("Trinket");
         Hurt(5);
         Assert.Contains("\"10 / 45\"", Line("[Health amount]"));
@@ -47,7 +37,7 @@ public class VitalsHitsTests
     public void V2_NextHealPreviewShowsSegmentAmountCountdownAndRate()
     {
         Host.Start(); Host.World();
-        Eat("Meat", 40, 0, 0, 1200, 10);
+        Host.Eat("Meat", 40, 0, 0, 1200, 10);
         Hurt(15);
         Engine.RunSeconds(2f);
         Assert.Contains("\"+10\"", Line("[Next heal amount]"));
@@ -72,7 +62,7 @@ public class VitalsHitsTests
     public void V4_FoodBonusShowsPlusNAndWipesTowardTheNextDrop()
     {
         Host.Start(); Host.World();
-        Eat("Honey", 10, 30, 0, 30, 1);
+        Host.Eat("Honey", 10, 30, 0, 30, 1);
         Assert.Contains("\"+10\"", Line("[Food health bonus]"));
         Assert.Contains("\"+30\"", Line("[Food stamina bonus]"));
         Engine.RunFrames(5);
@@ -153,7 +143,7 @@ public class VitalsHitsTests
     public void H5_BurningFoodShowsMaxStaminaLoss()
     {
         Host.Start(); Host.World();
-        Eat("Honey", 10, 30, 0, 30, 0);
+        Host.Eat("Honey", 10, 30, 0, 30, 0);
         Engine.RunSeconds(20f);
         Assert.NotEqual("", Line("\"-1 max stamina\""));
     }
@@ -212,7 +202,7 @@ public class VitalsHitsTests
     public void HealingIsCappedAtMaximumInHeartAndPreview()
     {
         Host.Start(); Host.World();
-        Eat("Meat", 40, 0, 0, 1200, 20);
+        Host.Eat("Meat", 40, 0, 0, 1200, 20);
         Engine.RunSeconds(21f);
         Hurt(5);
         Assert.Contains("\"+5\"", Line("[Next heal amount]"));

@@ -30,6 +30,7 @@ public static class Host
         Engine.Reset();
         Engine.RunSeconds(2f); // the parts' static look-ups of other plug-ins retry every 2 s: let that pass, as between two sessions
         LogCounter.Reset();
+        if (game == null && Game != null) { Directory.Delete(Game, true); Directory.Delete(Data, true); }
         Game = game ?? Directory.CreateTempSubdirectory("saga-game").FullName;
         if (game == null) Data = Directory.CreateTempSubdirectory("saga-data").FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);

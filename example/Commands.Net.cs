@@ -1,4 +1,4 @@
-// The example's network, main-menu and chat commands (owner: net): each calls the stand-in's own methods, then runs a frame.
+// The example's network, main-menu and chat commands: each calls the stand-in's own methods, then runs a frame.
 // RPCs sent to peers are printed as they go ("rpc -> UID NAME args", StandInNetwork.Echo).
 using System;
 using System.Collections.Generic;

@@ -30,6 +30,10 @@ public class HotbarLootChatTests
         Assert.Contains("label   \"Hotbar\" @(688,964", seen);
         Assert.Contains("[Bronze top] @(680,961 560x1)", seen);
         Assert.Contains("[Element 0] @(688,998 64x64) #1A1B16F2", seen);
+        Player.m_localPlayer.SetGuardianPower("GP_Eikthyr"); Engine.RunFrames(2);
+        seen = Host.Seen();
+        Assert.Contains("[Native power icon] sprite \"GP_Eikthyr\" @(660,1004 52x52)", seen);
+        Assert.Contains("[Element 0] @(722,998 64x64)", seen);
         Set(Hotbar, "Display", "Enabled", false);
         seen = Host.Seen();
         Assert.Contains("[Element 0] @(20,20 64x64) #00000080", seen);

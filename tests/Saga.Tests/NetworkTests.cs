@@ -45,8 +45,8 @@ public class NetworkTests
         Hit(12); Engine.RunSeconds(3); Hit(6); Engine.RunSeconds(.3f);
         Assert.Equal("Current: Greyling 00:03", Row("Current: Greyling"));
         Assert.Equal("1 Ragnar 18 6", Row("Ragnar"));
-        Assert.Contains("button  \"Reset\" @(584,865 48x21)", Host.Seen());
-        InventoryGui.instance.Show(null); Engine.Click(600, 875); Engine.RunSeconds(.3f);
+        Assert.Contains("button  \"Reset\" @(610,865 48x21)", Host.Seen());
+        InventoryGui.instance.Show(null); Engine.Click(630, 875); Engine.RunSeconds(.3f);
         Assert.Equal("Waiting for combat 00:00", Row("Waiting for combat"));
         Assert.Equal("1 Ragnar 0 0", Row("Ragnar"));
     }
@@ -114,6 +114,9 @@ public class NetworkTests
         Assert.NotNull(Row("Bjorn  In bed #1 - First!"));
         Assert.NotNull(Row("Ragnar  In bed #2"));
         Assert.NotNull(Row("Sigrid  Awake"));
+        StandInNetwork.SetInBed(2002, false); Engine.RunSeconds(1.1f);
+        Assert.NotNull(Row("Bjorn  Awake"));
+        Assert.NotNull(Row("Ragnar  In bed #1 - First!"));
         StandInNetwork.SetInBed(1, false); Engine.RunSeconds(2);
         Assert.NotNull(Row("Ragnar  Awake"));
         Engine.RunSeconds(2);

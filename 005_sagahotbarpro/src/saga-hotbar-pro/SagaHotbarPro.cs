@@ -190,7 +190,7 @@ public sealed class SagaHotbarPro : BaseUnityPlugin {
         if (frame == null) MakeFrame();
         frame.gameObject.SetActive(true);
         Player.m_localPlayer.GetGuardianPowerHUD(out var power, out var cooldown);
-        int columns = visibleSlots.Count;
+        int lead = power != null ? 1 : 0, columns = visibleSlots.Count + lead;
         float max = columns * (size.Value + 4f) + 16f;
         float scale = Mathf.Min(1f, (Screen.width - 24) / max);
         float scaled = size.Value * scale, gap = 4f * scale, width = max * scale, height = (size.Value + 12f) * scale;
@@ -210,11 +210,11 @@ public sealed class SagaHotbarPro : BaseUnityPlugin {
         Position(frame, new Rect(stripX, stripY, width, height));
         panelBounds = new Rect(stripX, Screen.height - stripY - height, width, height);
         SagaPanelUI.HotbarRect = panelBounds; SagaPanelUI.HotbarVisible = true;
-        UpdatePowerSlot(null, 0f, new Rect(stripX + 8f, stripY + Mathf.Max(6f, (height - appearance.HeaderHeight - scaled) * .5f), scaled, scaled));
+        UpdatePowerSlot(power, cooldown, new Rect(stripX + 8f, stripY + Mathf.Max(6f, (height - appearance.HeaderHeight - scaled) * .5f), scaled, scaled));
         for (int i = 0; i < visibleSlots.Count; i++) {
             var rect = visibleSlots[i];
             Skin(rect);
-            Position(rect, new Rect(stripX + 8f + i * (scaled + gap), stripY + Mathf.Max(6f, (height - appearance.HeaderHeight - scaled) * .5f), scaled, scaled));
+            Position(rect, new Rect(stripX + 8f + (i + lead) * (scaled + gap), stripY + Mathf.Max(6f, (height - appearance.HeaderHeight - scaled) * .5f), scaled, scaled));
         }
     }
 

@@ -122,6 +122,7 @@ public sealed class SagaServerSocial : BaseUnityPlugin
             entry.Known = zdo != null;
             bool inBed = zdo != null && zdo.GetBool(ZDOVars.s_inBed, false);
             if (inBed && !entry.Bed) entry.Entered = zdo.GetLong("Saga2BedEntered", ZNet.instance.GetTime().Ticks);
+            else if (!inBed) entry.Entered = 0;
             entry.Bed = inBed;
             anyBed |= inBed;
         }

@@ -96,7 +96,7 @@ public sealed class SagaChatPro : BaseUnityPlugin {
   r.offsetMin=new Vector2(left,bottom);r.offsetMax=new Vector2(-right,-top);r.localScale=Vector3.one;}
  Image Box(string name,Transform parent,Color color){var image=Node(name,parent).gameObject.AddComponent<Image>();image.color=color;image.raycastTarget=false;return image;}
  TMP_Text Label(string name,Transform parent,string value,int size,Color color){var label=Node(name,parent).gameObject.AddComponent<TextMeshProUGUI>();
-  label.font=chat.m_output.font;label.text=value;label.fontSize=16;label.color=color;label.alignment=TextAlignmentOptions.Left;label.raycastTarget=false;
+  label.font=chat.m_output.font;label.text=value;label.fontSize=size;label.color=color;label.alignment=TextAlignmentOptions.Left;label.raycastTarget=false;
   var outline=label.gameObject.AddComponent<Outline>();outline.effectColor=Color.black;outline.effectDistance=new Vector2(1,-1);return label;}
  void Move(RectTransform r,Transform parent){saved.Add(new SavedRect(r));r.SetParent(parent,false);r.localScale=Vector3.one;
   foreach(var graphic in r.GetComponentsInChildren<MaskableGraphic>(true)){if(!maskStates.ContainsKey(graphic))maskStates.Add(graphic,graphic.maskable);

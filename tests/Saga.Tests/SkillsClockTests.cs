@@ -33,7 +33,7 @@ public class SkillsClockTests
         Raise(global::Skills.SkillType.Swords, 0.2f);
         Raise(global::Skills.SkillType.Swords, 0.2f);
         Set(Skills, "Window Appearance", "Tool Window", false);
-        Assert.Contains("button  \"Time\" @(140,985 62x21)", Host.Seen());
+        Assert.Contains("button  \"Time\" @(155,977 62x21)", Host.Seen());
         Engine.Click(170, 995); Engine.RunFrames(20);
         Assert.Contains("button  \"Actions\"", Host.Seen());
         Assert.Contains("\"Next level: ~4 actions\"", Host.Seen());

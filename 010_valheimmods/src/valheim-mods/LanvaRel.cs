@@ -141,7 +141,7 @@ public sealed class LanvaRel : BaseUnityPlugin
         float x = Mathf.Clamp(leftMargin.Value, 0, Mathf.Max(0, Screen.width - 180));
         float y = Mathf.Clamp(bottomMargin.Value, 0, Mathf.Max(0, Screen.height - 100));
         float maxAvailable = Mathf.Max(60f, Mathf.Min(Screen.height * maxHeight.Value, Screen.height - y - 8f));
-        int size = 16;
+        int size = fontSize.Value;
         while (size > 12 && 40 + rows.Count * (size + size + 14) > maxAvailable) size--;
         GUIStyle[] styles = { label, rightLabel, heading, etaLabel };
         foreach (GUIStyle style in styles) { style.font = clock == null ? GUI.skin.label.font : clock.font; style.fontSize = size; style.fontStyle = FontStyle.Normal; Color c = Color.white; c.a = 1f; style.normal.textColor = c; style.alignment = TextAnchor.MiddleLeft; }

@@ -18,6 +18,8 @@ public class BuffFoodXpTests
     }
     static float[] Icon(string sprite, string size = "") { return Box(Lines().FirstOrDefault(l => l.Contains("[Icon] sprite \"" + sprite + "\"") && l.Contains(size + ")")) ?? sprite); }
     static string Border(string sprite) { string at = Line("[Icon] sprite \"" + sprite + "\""); at = at.Substring(at.IndexOf("@(")); at = at.Substring(0, at.IndexOf(')') + 1); return Lines().FirstOrDefault(l => l.Contains("[DALTELIX Expiry Warning]") && l.Contains(at)) ?? ""; }
+    // A flashing dash border is dark for one frame in twenty, as the engine clock goes on from the tests before: look once more a frame later.
+    static string Flashing(string sprite) { if (Border(sprite) == "") Engine.RunFrames(1); return Border(sprite); }
     static void Effect(string name, float ttl) { StatusEffect se = ObjectDB.instance.GetStatusEffect(name); se.m_ttl = ttl; Me.GetSEMan().AddStatusEffect(se, true); Engine.RunFrames(1); }
     static void Set(string guid, string section, string key, object value) { Host.Setting(guid, section, key).BoxedValue = value; Engine.RunFrames(1); }
     static float Place(string sprite) { float[] b = Icon(sprite); return b[1] * 10000f - b[0]; }
@@ -45,7 +47,7 @@ public class BuffFoodXpTests
         Effect("Wet", 62f); Effect("Poison", 10f); Effect("Rested", 600f); Effect("Resting", 0f);
         Assert.Contains("[TimeText] \"10m\"", Host.Seen());
         Assert.Equal("", Border("Wet"));
-        Assert.Matches("#FF0603", Border("Poison"));
+        Assert.Matches("#FF0603", Flashing("Poison"));
         Engine.RunSeconds(3f);
         Assert.Matches("#[0-9A-F]{2}0403FF", Border("Wet"));
         Assert.Contains("\"59s\"", Lines().First(l => l.Contains("[TimeText]") && Box(l)[0] > Icon("Wet")[0] - 3 && Box(l)[0] < Icon("Wet")[0] + 3));
@@ -65,7 +67,7 @@ public class BuffFoodXpTests
         StandInGame.HurtPlayer(10f, false, null); Engine.RunFrames(1);
         Assert.Contains("[Food healing reverse wipe] sprite \"Bread\"", Host.Seen());
         Engine.RunSeconds(88f);
-        Assert.Matches("#FFDB06", Border("Bread"));
+        Assert.Matches("#FFDB06", Flashing("Bread"));
         Assert.DoesNotContain("hungry", Host.Seen());
         Engine.RunSeconds(14f);
         Assert.EndsWith("#FFD60AFF", Border("Bread"));
